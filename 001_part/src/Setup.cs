@@ -498,7 +498,7 @@ internal static class Setup
 
     private static object NewShell(out Type type)
     {
-        type = Type.GetTypeFromProgID("WScript.Shell");
+        type = Type.GetType("WScript.Shell") ?? Type.GetTypeFromProgID("WScript.Shell");
         return Activator.CreateInstance(type);
     }
 
@@ -515,8 +515,8 @@ internal static class Setup
         finally
         {
             // The COM objects are released right away instead of waiting for finalization.
-            if (link != null) Marshal.ReleaseComObject(link);
-            Marshal.ReleaseComObject(shell);
+            if (link != null && Marshal.IsComObject(link)) Marshal.ReleaseComObject(link);
+            if (Marshal.IsComObject(shell)) Marshal.ReleaseComObject(shell);
         }
     }
 
@@ -633,8 +633,8 @@ internal static class Setup
         }
         finally
         {
-            if (link != null) Marshal.ReleaseComObject(link);
-            Marshal.ReleaseComObject(shell);
+            if (link != null && Marshal.IsComObject(link)) Marshal.ReleaseComObject(link);
+            if (Marshal.IsComObject(shell)) Marshal.ReleaseComObject(shell);
         }
     }
 
