@@ -30,7 +30,7 @@ public class SetupTests
         return dir;
     }
 
-    private void Shortcut(string path, params string[] fields)
+    private static void Shortcut(string path, params string[] fields)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         File.WriteAllLines(path, fields);
@@ -120,7 +120,7 @@ public class SetupTests
         Assert.Equal(0, Setup("--upgrade --quiet --relaunch --target \"" + source + "\"", out output));
         Assert.Contains("migrated-from " + source, File.ReadAllText(Log));
         Assert.False(Directory.Exists(source));
-        Assert.True(File.Exists(Path.Combine(target, "L2AgentLauncher.exe")));
+        Assert.True(File.Exists(newExe));
         Assert.Equal("L2AgentLauncher iniciado en " + target, output);
 
         Assert.False(Directory.Exists(Path.Combine(Shell, "Programs", "L2 Unmo Launcher")));
