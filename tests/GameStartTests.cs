@@ -60,6 +60,6 @@ public class GameStartTests
         int pid;
         Assert.Equal(2, Start(null, out pid));
         Assert.Equal(2, Start("{\"executable\":\"" + Path.Combine(Game, "nada", "l2.exe") + "\"}", out pid));
-        Assert.Equal(4, Start("{\"executable\":\"" + Path.Combine(Game, "l2.exe") + "\",\"login\":\"demo\"}", out pid));
+        Assert.Equal(2, Start("{\"executable\":\"" + Path.Combine(Game, "l2.exe") + "\",\"login\":\"demo\"}", out pid));
     }
 }

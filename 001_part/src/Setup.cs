@@ -361,8 +361,8 @@ internal static class Setup
                 catch
                 {
                     // If placing the new copy fails, the displaced sibling is moved back. Clearing
-                    // backup keeps the finally block from deleting the restored folder.
-                    if (backup != null) { MoveWithRetry(backup, destination, 60000); backup = null; }
+                    // backup first keeps the finally block from deleting it, restored or not.
+                    if (backup != null) { string displaced = backup; backup = null; MoveWithRetry(displaced, destination, 60000); }
                     throw;
                 }
             }
@@ -374,7 +374,7 @@ internal static class Setup
                 // old tree stays until that move succeeds.
                 MoveWithRetry(destination, backup, 60000);
                 try { MoveWithRetry(stagingRoot, destination, 30000); }
-                catch { MoveWithRetry(backup, destination, 60000); backup = null; throw; }
+                catch { string displaced = backup; backup = null; MoveWithRetry(displaced, destination, 60000); throw; }
             }
             else
             {

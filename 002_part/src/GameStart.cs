@@ -64,7 +64,8 @@ public static class GameStart {
             string line = Console.ReadLine();
             // Exit code 2 means bad input.
             if (line == null || line.Length > 16384) { return 2; }
-            var request = new JavaScriptSerializer().Deserialize<Request>(line);
+            Request request;
+            try { request = new JavaScriptSerializer().Deserialize<Request>(line); } catch { return 2; }
             ProcessStartInfo start = Build(request);
             if (!File.Exists(start.FileName)) { return 2; }
             bool voice = IsVoice(start.FileName);
@@ -87,6 +88,6 @@ public static class GameStart {
             // 1223 is the Win32 code for a cancelled operation, here a declined elevation prompt,
             // and exits 3. Other start failures exit 4.
             return ex.NativeErrorCode == 1223 ? 3 : 4;
-        } catch { return 4; }
+        } catch (ArgumentException) { return 2; } catch { return 4; }
     }
 }
