@@ -19,7 +19,7 @@ internal static class Setup
     internal const string LegacyDisplayName = "L2 Unmo Launcher";
     internal const string CleanupMarker = "legacy-cleanup.json";
 
-    private static readonly System.Text.StringBuilder trace = new System.Text.StringBuilder();
+    private static readonly StringBuilder trace = new StringBuilder();
 
     internal static void Trace(string line)
     {
@@ -29,7 +29,7 @@ internal static class Setup
     [STAThread]
     private static int Main(string[] args)
     {
-        string target = null, log = null, current = null;
+        string target = null, log = null;
         bool quiet = false, shortcuts = true, upgrade = false, relaunch = false;
         int waitPid = 0;
         for (int i = 0; i < args.Length; i++)
@@ -262,7 +262,7 @@ internal static class Setup
 
     private static string Tag(string kind)
     {
-        return "." + "l2agent-" + kind + "-" + Guid.NewGuid().ToString("N");
+        return ".l2agent-" + kind + "-" + Guid.NewGuid().ToString("N");
     }
 
     internal static string Install(string selected, bool shortcuts, bool upgrade, Action<string> report)
@@ -657,10 +657,10 @@ internal static class Setup
         {
             Shell shell = Shell.Current();
             string[] links = new string[] {
-                Path.Combine(shell.Desktop, "L2 Agent Launcher.lnk"),
-                Path.Combine(shell.Desktop, "L2 Unmo Launcher.lnk"),
-                Path.Combine(shell.Programs, DisplayName, "L2 Agent Launcher.lnk"),
-                Path.Combine(shell.Programs, LegacyDisplayName, "L2 Unmo Launcher.lnk")
+                Path.Combine(shell.Desktop, DisplayName + ".lnk"),
+                Path.Combine(shell.Desktop, LegacyDisplayName + ".lnk"),
+                Path.Combine(shell.Programs, DisplayName, DisplayName + ".lnk"),
+                Path.Combine(shell.Programs, LegacyDisplayName, LegacyDisplayName + ".lnk")
             };
             foreach (string item in links)
             {
@@ -731,7 +731,7 @@ internal static class Palette
     {
         try
         {
-            return System.Drawing.Icon.ExtractAssociatedIcon(System.Reflection.Assembly.GetExecutingAssembly().Location).ToBitmap();
+            return System.Drawing.Icon.ExtractAssociatedIcon(Assembly.GetExecutingAssembly().Location).ToBitmap();
         }
         catch { return null; }
     }
@@ -757,7 +757,7 @@ internal sealed class UpgradeWindow : Form
         var title = new Label { Text = "Actualizando L2 Agent Launcher", Left = 22, Top = 18, Width = 400, Height = 28, Font = new System.Drawing.Font("Segoe UI", 13f, System.Drawing.FontStyle.Bold), ForeColor = Palette.Gold };
         status = new Label { Text = "Esperando a que se cierre el launcher…", Left = 24, Top = 52, Width = 400, Height = 22, ForeColor = Palette.Cyan };
         var bar = new ProgressBar { Left = 24, Top = 84, Width = 396, Height = 14, Style = ProgressBarStyle.Marquee, MarqueeAnimationSpeed = 30 };
-        Controls.AddRange(new System.Windows.Forms.Control[] { title, status, bar });
+        Controls.AddRange(new Control[] { title, status, bar });
     }
 
     protected override void OnShown(EventArgs e)
