@@ -25,7 +25,7 @@ internal sealed class SetupWindow : Form {
         var title = new Label { Text = "L2 AGENT LAUNCHER", Left = 26, Top = 24, Width = 550, Height = 34, Font = new Font("Segoe UI", 19, FontStyle.Bold), ForeColor = Palette.Gold };
         var sub = new Label { Text = "Un mundo de Lineage II dominado por la IA.", Left = 28, Top = 68, Width = 550, Height = 26, ForeColor = Palette.Cyan };
         // An existing install is preferred over the default folder under LocalApplicationData.
-        string suggested = Setup.DetectExisting() ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "L2AgentLauncher");
+        string suggested = Setup.DetectExisting() ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Setup.FolderName);
         destination = new TextBox { Left = 28, Top = 108, Width = 465, Text = suggested };
         var choose = new Button { Text = "Elegir…", Left = 500, Top = 105, Width = 85, Height = 30, ForeColor = Color.Black };
         choose.Click += delegate {
@@ -49,11 +49,11 @@ internal sealed class SetupWindow : Form {
     // full destination, otherwise suggest a fresh folder inside what they chose.
     static string Pick(string selected) {
         if (Setup.IsLauncherFolder(selected)) return selected;
-        foreach (string name in new[] { "L2AgentLauncher", "L2UnmoLauncher" }) {
+        foreach (string name in new[] { Setup.FolderName, Setup.LegacyFolderName }) {
             string candidate = Path.Combine(selected, name);
             if (Setup.IsLauncherFolder(candidate)) return candidate;
         }
-        return Path.Combine(selected, "L2AgentLauncher");
+        return Path.Combine(selected, Setup.FolderName);
     }
 
     bool Upgrading() {
@@ -95,7 +95,7 @@ internal sealed class SetupWindow : Form {
 
     // Either launcher name counts, so upgrading across the unmo rename still asks the user to close it.
     static bool LauncherRunning(string folder) {
-        foreach (string exe in new[] { "L2AgentLauncher.exe", "L2UnmoLauncher.exe" }) {
+        foreach (string exe in new[] { Setup.ExeName, Setup.LegacyExeName }) {
             foreach (var process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(exe))) {
                 try {
                     if (string.Equals(Path.GetDirectoryName(process.MainModule.FileName), folder, StringComparison.OrdinalIgnoreCase)) return true;
@@ -110,23 +110,23 @@ internal sealed class SetupWindow : Form {
         // must not be read from Task.Run.
         string target = destination.Text; bool links = shortcuts.Checked; bool up = Upgrading();
         if (up && LauncherRunning(Path.GetFullPath(target).TrimEnd(Path.DirectorySeparatorChar))) {
-            MessageBox.Show(this, "Cierra L2 Agent Launcher antes de actualizar, también desde la bandeja del sistema (junto al reloj).", "L2 Agent Launcher", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            MessageBox.Show(this, "Cierra L2 Agent Launcher antes de actualizar, también desde la bandeja del sistema (junto al reloj).", Setup.DisplayName, MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
         }
         install.Enabled = false; destination.Enabled = false; shortcuts.Enabled = false;
         status.Text = up ? "Actualizando…" : "Instalando…";
         try {
             string installed = await Task.Run(delegate { return Setup.Install(target, links, up, null); });
-            status.Text = (up ? "Actualización completada." : "Instalación completada.") + " Abre L2 Agent Launcher desde su acceso directo o desde " + Path.Combine(installed, "L2AgentLauncher.exe") + ".";
+            status.Text = (up ? "Actualización completada." : "Instalación completada.") + " Abre L2 Agent Launcher desde su acceso directo o desde " + Path.Combine(installed, Setup.ExeName) + ".";
             install.Text = "Cerrar";
             // Once installed, the same button closes the window, so the install handler is
             // detached to keep a second click from installing again.
-            install.Click -= new EventHandler(InstallClick);
+            install.Click -= InstallClick;
             install.Click += delegate { Close(); };
             install.Enabled = true;
         } catch (Exception ex) {
             status.Text = "No se completó la instalación.";
-            MessageBox.Show(this, ex.Message, "L2 Agent Launcher", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            MessageBox.Show(this, ex.Message, Setup.DisplayName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             // On failure every input is re-enabled so the user can pick another folder and retry.
             install.Enabled = true; destination.Enabled = true; shortcuts.Enabled = true;
         }
